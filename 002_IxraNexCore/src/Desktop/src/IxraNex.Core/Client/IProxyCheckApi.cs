@@ -1,0 +1,8 @@
+namespace IxraNex.Core.Client;
+
+public interface IProxyCheckApi
+{
+    Task<IReadOnlyList<ProxyCheck>> GetProxyChecksAsync(CancellationToken cancellation);
+
+    Task ReportProxyChecksAsync(IReadOnlyList<ProxyCheckResult> results, CancellationToken cancellation);
+}

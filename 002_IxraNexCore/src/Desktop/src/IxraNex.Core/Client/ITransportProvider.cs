@@ -1,0 +1,13 @@
+namespace IxraNex.Core.Client;
+
+/// <summary>
+/// Opens mutual TLS sessions with the upstream transport from the local certificate store
+/// (DESKTOP-AGENT.md ?Local Transport).
+/// </summary>
+public interface ITransportProvider
+{
+    /// <summary>
+    /// Opens a mutual TLS session presenting the certificate identified by thumbprint.
+    /// </summary>
+    TransportLease Open(string thumbprint, string cnpjConsulta);
+}

@@ -1,0 +1,10 @@
+namespace IxraNex.Core.Schedules;
+
+public interface IScheduleStore
+{
+    ScheduleSnapshot Load();
+
+    void Save(ScheduleSnapshot snapshot);
+
+    void Clear();
+}

@@ -1,0 +1,8 @@
+namespace IxraNex.Core.Sync;
+
+public enum ArchivedKind
+{
+    Note,
+    Event,
+    Invalid,
+}

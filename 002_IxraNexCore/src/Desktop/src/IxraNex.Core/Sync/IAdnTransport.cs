@@ -1,0 +1,6 @@
+namespace IxraNex.Core.Sync;
+
+public interface IAdnTransport
+{
+    Task<AdnBatchResponse> GetBatchAsync(long nsu, CancellationToken cancellation);
+}
