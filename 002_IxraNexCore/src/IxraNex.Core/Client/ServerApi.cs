@@ -193,7 +193,7 @@ public sealed class ServerApi : IServerApi, IScheduleApi, IProxyCheckApi
         // A root that is not the declared object shape is the same fault SendAsync already rejects
         // for a body it cannot parse at all, and a check missing a required field (company_id, cnpj)
         // the client reads unconditionally; Shape maps it to a ServerException, never to "nothing to check".
-        return Shape(() =>
+        return Shape<IReadOnlyList<ProxyCheck>>(() =>
         {
             // No checks pending is a different thing from a check that reports the internet down,
             // so an absent list is empty rather than an error.

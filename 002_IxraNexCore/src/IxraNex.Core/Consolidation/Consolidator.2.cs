@@ -1,7 +1,5 @@
 using IxraNex.Core.Nfse;
-using IxraNex.Core.Period;
 using IxraNex.Core.Sync;
-using IxraNex.Core.Validation;
 
 namespace IxraNex.Core.Consolidation;
 

@@ -208,7 +208,7 @@ public sealed class XmlImporter
             progress?.Report(new ImportProgress(ImportPhase.Report, 0, 0));
 
             var reportPath = Path.Combine(folderPath, ReportName);
-            try { result.NotesInReport = ReportWriter.Write(entries, reportPath, DocumentDirection.Unclassified, cleanupOnFailure: true); }
+            try { result.NotesInReport = ReportWriter.Write(entries, reportPath, DocumentDirection.Unclassified, byCompetence: true); }
             catch (ReportLockedException ex)
             {
                 result.Warnings.Add(ex.Message);

@@ -9,6 +9,9 @@ namespace IxraNex.Core.Client;
 public sealed class WindowsTransportProvider : ITransportProvider, IDisposable
 {
     private static readonly TimeSpan ReuseFor = TimeSpan.FromMinutes(2);
+    // O endereço do ADN; IXRANEX_ADN aponta outro (um ADN de testes nesta máquina).
+    private static string AdnBase => Environment.GetEnvironmentVariable("IXRANEX_ADN") is { Length: > 0 } adn
+        ? adn : "https://adn.nfse.gov.br/contribuintes/DFe";
     private readonly bool _reuse;
     private readonly object _cacheLock = new();
     private readonly Dictionary<string, Shared> _cache = new(StringComparer.OrdinalIgnoreCase);
@@ -45,7 +48,7 @@ public sealed class WindowsTransportProvider : ITransportProvider, IDisposable
             }
             return new TransportLease(
                 new AdnHttpTransport(shared.Client,
-                    "https://adn.nfse.gov.br/contribuintes/DFe",
+                    AdnBase,
                     consulted),
                 new Noop());
         }
@@ -103,7 +106,7 @@ public sealed class WindowsTransportProvider : ITransportProvider, IDisposable
             var disposables = new Disposables(client, handler, cert);
             shared = new Shared(client, disposables, DateTimeOffset.UtcNow);
             return new TransportLease(
-                new AdnHttpTransport(client, "https://adn.nfse.gov.br/contribuintes/DFe", consulted),
+                new AdnHttpTransport(client, AdnBase, consulted),
                 disposables);
         }
         catch { cert.Dispose(); throw; }

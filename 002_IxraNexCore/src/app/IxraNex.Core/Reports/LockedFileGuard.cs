@@ -1,4 +1,4 @@
-namespace IxraNex.Core.Reports;
+namespace IxraNex.Core.Consolidation;
 
 /// <summary>
 /// A report file is locked by another program.
