@@ -25,6 +25,8 @@ public sealed class DanfseRenderer : IDanfseRenderer
         CellPadding = 8.5;
 
     private static readonly XColor Gray = XColor.FromArgb(242, 242, 242);
+    // Each XFont below resolves its face when created: the resolver must be in place first.
+    private static readonly IFontResolver Fonts = GlobalFontSettings.FontResolver ??= new WindowsFileFontResolver();
     private static readonly XFont Title = new("Arial", 9, XFontStyleEx.Bold);
     private static readonly XFont SectionTitle = new("Arial", 7, XFontStyleEx.Bold);
     private static readonly XFont Label = new("Arial", 6, XFontStyleEx.Bold);
