@@ -2,6 +2,7 @@ using IxraNex.Core.Client;
 
 namespace IxraNex.Core.Tests;
 
+[Collection(TestCertificates.Store)]
 public class CertificateInventoryTests
 {
     [Fact]

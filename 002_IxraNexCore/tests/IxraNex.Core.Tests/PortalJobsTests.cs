@@ -13,6 +13,7 @@ namespace IxraNex.Core.Tests;
 /// Os trabalhos que falam com o portal, pelo código do aplicativo montado como a MainWindow o
 /// monta (DpopSigner, LoginClient, ServerApi), contra o stand-in do portal em 127.0.0.1.
 /// </summary>
+[Collection(TestCertificates.Store)]
 public sealed class PortalJobsTests : IDisposable
 {
     private static readonly string Seed = Path.Combine(AppContext.BaseDirectory, "seed.json");

@@ -9,6 +9,9 @@ internal static class TestCertificates
 {
     public const string A1Policy = "2.16.76.1.2.1.1";
 
+    /// <summary>As classes que instalam certificados no repositório do usuário não rodam juntas.</summary>
+    public const string Store = "repositório de certificados";
+
     /// <summary>
     /// Um certificado com chave: CNPJ e razão social no otherName do SAN, a política A1 e
     /// autenticação de cliente, salvo o que os parâmetros mudam.
@@ -42,7 +45,7 @@ internal static class TestCertificates
         return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
     }
 
-    /// <summary>Instala no repositório My do usuário; o Dispose remove.</summary>
+    /// <summary>Instala no repositório My do usuário; o Dispose remove (o certificado tem de estar vivo até lá).</summary>
     public static IDisposable Install(X509Certificate2 certificate)
     {
         using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
