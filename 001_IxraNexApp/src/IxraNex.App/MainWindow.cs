@@ -787,6 +787,7 @@ internal sealed class MainWindow : Form, IBridgeHost
         catch (Exception ex) when (ex is ServerException or HttpRequestException or TaskCanceledException) { }
         _vault.Clear();
         _token = "";
+        _sessionExpires = null;
         _schedules.Forget();
         if (_webReady) { _web.CoreWebView2.CookieManager.DeleteAllCookies(); }
         _demoShown = false;
@@ -880,7 +881,7 @@ internal sealed class MainWindow : Form, IBridgeHost
     {
         string payload;
         try { payload = e.TryGetWebMessageAsString(); }
-        catch (InvalidOperationException) { return; }   // mensagem que não é texto
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException) { return; }   // mensagem que não é texto
         // A origem de quem mandou decide o que a ponte aceita.
         var result = _guard.Handle(OriginOf(e.Source), payload);
         _web.CoreWebView2.PostWebMessageAsString(JsonSerializer.Serialize(result));

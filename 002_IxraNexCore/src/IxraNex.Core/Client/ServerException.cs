@@ -14,11 +14,11 @@ public sealed class ServerException(string code, int status) : Exception(code)
     /// <summary>
     /// Access counts as lost on 401, 403 or 404. Timing failures are excluded
     /// because the same request is about to be retried unchanged, and a
-    /// limited-session refusal or an expired plan is excluded because it is the server answering,
+    /// limited-session refusal is excluded because it is the server answering,
     /// not access being lost.
     /// </summary>
     public bool IsAccessLost
-        => Status is 401 or 403 or 404 && !IsProofTimingProblem && !IsLimitedSession && Code != "plano_vencido";
+        => Status is 401 or 403 or 404 && !IsProofTimingProblem && !IsLimitedSession;
 
     /// <summary>
     /// The server refused because this machine's session is limited; it is
