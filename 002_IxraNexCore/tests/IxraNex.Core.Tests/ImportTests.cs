@@ -1,4 +1,5 @@
 using IxraNex.Core.Consolidation;
+using IxraNex.Core.Nfse;
 using static IxraNex.Core.Tests.TestNotes;
 
 namespace IxraNex.Core.Tests;
@@ -48,6 +49,10 @@ public sealed class ImportTests : IDisposable
         var pdfs = Directory.GetFiles(Path.Combine(result.Folder, XmlImporter.PdfFolderName));
         Assert.Equal(3, pdfs.Length);
         Assert.All(pdfs, pdf => Assert.Equal("%PDF"u8.ToArray(), File.ReadAllBytes(pdf)[..4]));
+
+        // O tomador vem só com o cMun (Campinas): o DANFSe dá o nome pela tabela do IBGE.
+        var taker = DanfseContent.From(NfseXml.Parse(File.ReadAllText(issued))).Taker!.Rows.SelectMany(row => row);
+        Assert.Contains(taker, cell => cell is { Label: "Município / Sigla UF", Value: "Campinas / SP" });
 
         Assert.Equal(Path.Combine(result.Folder, XmlImporter.ReportName), result.Report);
         Assert.Equal([Key(Firm, 1), Key(Firm, 5), Key(Supplier, 2)], ConsolidatorTests.ReportKeys(result.Report));

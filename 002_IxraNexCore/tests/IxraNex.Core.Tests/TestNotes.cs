@@ -67,7 +67,7 @@ internal static class TestNotes
                     <toma>
                       <CNPJ>{taker}</CNPJ>
                       <xNome>{Escape(takerName)}</xNome>
-                      <end><endNac><cMun>{SaoPaulo}</cMun><CEP>01310100</CEP></endNac><xLgr>Avenida Paulista</xLgr><nro>1000</nro><xBairro>Bela Vista</xBairro></end>
+                      <end><endNac><cMun>3509502</cMun><CEP>13015000</CEP></endNac><xLgr>Rua Barão de Jaguara</xLgr><nro>1000</nro><xBairro>Centro</xBairro></end>
                     </toma>
                     <serv>
                       <locPrest><cLocPrestacao>{SaoPaulo}</cLocPrestacao></locPrest>

@@ -2,8 +2,8 @@ namespace IxraNex.Core.Nfse;
 
 /// <summary>
 /// Tabelas de referência do IBGE usadas no DANFSe. A UF sai dos dois primeiros dígitos
-/// do código do município; a tabela de nomes dos municípios não acompanha o programa,
-/// então o nome vem da própria nota (quem chama já cai nos nomes que ela traz).
+/// do código do município; o nome, da tabela de municípios do IBGE embutida no Core
+/// (Assets/municipios-ibge.tsv: código de 7 dígitos, tabulação, nome).
 /// </summary>
 public static class ReferenceTables
 {
@@ -20,6 +20,23 @@ public static class ReferenceTables
         municipalityCode.Length == 7 && municipalityCode.All(char.IsAsciiDigit)
             && States.TryGetValue(municipalityCode[..2], out var state) ? state : null;
 
-    /// <summary>Sem a tabela de nomes do IBGE, nenhum nome: sempre null.</summary>
-    public static string? MunicipalityName(string municipalityCode) => null;
+    private static readonly Lazy<Dictionary<string, string>> Names = new(ReadNames);
+
+    /// <summary>O nome do município de um código IBGE (7 dígitos); null se a tabela não tem o código.</summary>
+    public static string? MunicipalityName(string municipalityCode) =>
+        Names.Value.TryGetValue(municipalityCode, out var name) ? name : null;
+
+    private static Dictionary<string, string> ReadNames()
+    {
+        var names = new Dictionary<string, string>();
+        using var stream = typeof(ReferenceTables).Assembly
+            .GetManifestResourceStream("IxraNex.Core.Assets.municipios-ibge.tsv")!;
+        using var reader = new StreamReader(stream);
+        while (reader.ReadLine() is { } line)
+        {
+            var tab = line.IndexOf('\t');
+            if (tab > 0) names[line[..tab]] = line[(tab + 1)..];
+        }
+        return names;
+    }
 }
