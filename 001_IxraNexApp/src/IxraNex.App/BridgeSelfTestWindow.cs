@@ -105,9 +105,7 @@ internal sealed class BridgeSelfTestWindow : Form, IBridgeHost
         core.Navigate(Origin + "/" + _page);
     }
 
-    private static bool IsOurs(string? uri) =>
-        Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
-        && parsed.GetLeftPart(UriPartial.Authority).Equals(Origin, StringComparison.OrdinalIgnoreCase);
+    private static bool IsOurs(string? uri) => OriginOf(uri).Equals(Origin, StringComparison.OrdinalIgnoreCase);
 
     private static string OriginOf(string? source) =>
         Uri.TryCreate(source, UriKind.Absolute, out var parsed) ? parsed.GetLeftPart(UriPartial.Authority) : "";

@@ -44,5 +44,5 @@ public static partial class FolderMigration
     /// <summary>Older versions named the company folder after the company, or after its CNPJ digits alone.</summary>
     private static bool NamesCompany(string folderName, Company company) =>
         string.Equals(folderName, NotePaths.SafeCompanyFolderName(company.Name, company.Cnpj), StringComparison.OrdinalIgnoreCase)
-        || (Cnpj.Normalize(company.Cnpj).Length > 0 && Cnpj.Normalize(folderName) == Cnpj.Normalize(company.Cnpj));
+        || (Cnpj.Normalize(company.Cnpj) is { Length: > 0 } cnpj && Cnpj.Normalize(folderName) == cnpj);
 }
