@@ -67,6 +67,20 @@ public sealed class ConsolidatorTests : IDisposable
         Assert.Equal((0, 3, 2, 1), (again.NewDocuments, again.ExistingDocuments, again.IssuedDocuments, again.ReceivedDocuments));
         Assert.Equal((1, 1), (again.CancelledInFolder, again.SubstitutedInFolder));
         Assert.Equal([Key(Firm, 1), Key(Firm, 5)], ReportKeys(Path.Combine(month, "EMITIDAS", "Relatorio_Notas_Emitidas.xlsx")));
+
+        // Uma nota recebida posta à mão em EMITIDAS vai para RECEBIDAS, sem se perder no caminho.
+        File.WriteAllText(Path.Combine(month, "EMITIDAS", "NOTAS_XML", "nota.xml"),
+            Note(8, march, Customer, CustomerName, Firm, FirmName));
+        new Consolidator(output, new DanfseRenderer()).Consolidate(company, 2025, 3, archive);
+        Holds("EMITIDAS", DanfseWatermark.None, Key(Firm, 1), Key(Firm, 5));
+        Holds("RECEBIDAS", DanfseWatermark.None, Key(Supplier, 2), Key(Customer, 8));
+
+        // Outra cópia dela, de conteúdo diferente e com nome que vem antes do canônico, vai para o histórico.
+        File.WriteAllText(Path.Combine(month, "RECEBIDAS", "NOTAS_XML", "1.xml"),
+            Note(8, march, Customer, CustomerName, Firm, FirmName, 900m));
+        new Consolidator(output, new DanfseRenderer()).Consolidate(company, 2025, 3, archive);
+        Holds("RECEBIDAS", DanfseWatermark.None, Key(Supplier, 2), Key(Customer, 8));
+        Assert.Single(Directory.GetFiles(Path.Combine(month, "Histórico", Key(Customer, 8)), "*_1.xml"));
     }
 
     /// As chaves de acesso das linhas da aba "Notas", na ordem do relatório.

@@ -968,7 +968,12 @@ public sealed class Consolidator
                     var parsed = NfseXml.Parse(File.ReadAllText(xml, System.Text.Encoding.UTF8));
                     if (seen.TryGetValue(parsed.AccessKey, out var keptPath))
                     {
-                        SetAsideDuplicate(xml, paths.Pdf, keptPath, history, parsed.AccessKey, result);
+                        // A própria nota, já movida ou renomeada para o nome canônico
+                        // nesta passada, não é cópia de si mesma.
+                        if (!NotePaths.SamePath(keptPath, xml))
+                        {
+                            SetAsideDuplicate(xml, paths.Pdf, keptPath, history, parsed.AccessKey, result);
+                        }
                         continue;
                     }
                     var direcaoDestino = parsed.DirectionFor(company.Cnpj);
@@ -982,7 +987,7 @@ public sealed class Consolidator
                     {
                         if (File.Exists(canonico))
                         {
-                            File.Delete(xml);
+                            SetAsideDuplicate(xml, paths.Pdf, canonico, history, parsed.AccessKey, result);
                         }
                         else
                         {

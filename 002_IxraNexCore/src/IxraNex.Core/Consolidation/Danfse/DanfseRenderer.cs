@@ -93,7 +93,7 @@ public sealed class DanfseRenderer : IDanfseRenderer
         lock (FontLock)
         {
             if (_fontsConfigured) return;
-            GlobalFontSettings.FontResolver = new WindowsFileFontResolver();
+            GlobalFontSettings.FontResolver ??= new WindowsFileFontResolver();
             _fontsConfigured = true;
         }
     }
