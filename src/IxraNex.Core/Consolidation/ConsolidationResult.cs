@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-
 namespace IxraNex.Core.Consolidation;
 
 public sealed record Company(string Cnpj, string Name);

@@ -1044,7 +1044,7 @@ public sealed class Consolidator
         result.ReceivedDocuments = byDirection[DocumentDirection.Received];
         result.UnclassifiedDocuments = byDirection[DocumentDirection.Unclassified];
         result.TotalDocuments = byDirection.Values.Sum();
-        // Legado sem reformagrupotributario: o documento é mantido, mas o Excel
+        // Legado sem o grupo da Reforma Tributária: o documento é mantido, mas o Excel
         // deve sinalizar que faltam a base e as alíquotas atuais da IBS/CBS.
         result.NotesWithoutReformGroup = notesWithoutReformGroup;
     }

@@ -148,10 +148,10 @@ internal sealed class DanfseContent
         var hasIntermediary = note.Intermediary.Document.Length > 0 || note.Intermediary.Name.Length > 0;
         var hasDestination = note.Destination is { } destination && (destination.Document.Length > 0 || destination.Name.Length > 0);
 
-        var issqnTotal = Number(F("vDescIncond")) is { } c0 ? c0 : 0M;
-        issqnTotal += Number(F("vCalcReeRepRes")) is { } c1 ? c1 : 0M;
-        issqnTotal += Sum(F("vISSQN"), F("vPis"));
-        issqnTotal += Number(F("vCofins")) is { } c2 ? c2 : 0M;
+        var baseExclusions = Number(F("vDescIncond")) ?? 0M;
+        baseExclusions += Number(F("vCalcReeRepRes")) ?? 0M;
+        baseExclusions += Sum(F("vISSQN"), F("vPis"));
+        baseExclusions += Number(F("vCofins")) ?? 0M;
         var federalRows = new List<IReadOnlyList<DanfseCell>>
         {
             new[] { new DanfseCell("IRRF", Money(F("vRetIRRF")), 1, 1), new DanfseCell("Contribuição Previdenciária - Retida", Money(F("vRetCP")), 2, 1), new DanfseCell("Contribuições Sociais - Retidas", Money(F("vRetCSLL")), 3, 1) },
@@ -197,7 +197,7 @@ internal sealed class DanfseContent
                 },
                 new[]
                 {
-                    new DanfseCell("Exclusões e Reduções da Base de Cálculo", Money(issqnTotal), 0, 1),
+                    new DanfseCell("Exclusões e Reduções da Base de Cálculo", Money(baseExclusions), 0, 1),
                     new DanfseCell("Base de Cálculo Após Exclusões e Reduções", Money(F("vBCIBS")), 1, 1),
                     new DanfseCell("Red. Alíquota IBS / Red. Alíquota CBS", $"{Percent(F("pRedAliqUF"))} / {Percent(F("pRedAliqMun"))} / {Percent(F("pRedAliqCBS"))}", 2, 1),
                     new DanfseCell("Alíquota - IBS UF / IBS Mun", Percent(F("pIBSUF")) + " / " + Percent(F("pIBSMun")), 3, 1),
@@ -267,8 +267,8 @@ internal sealed class DanfseContent
         {
             rows.Add(new[] { new DanfseCell("Regime Especial de Tributação do ISSQN", F("regEspTrib").Length > 0 ? Official(F("regEspTrib"), SpecialTax) : Dash, 0, 1), new DanfseCell("Tipo de Imunidade do ISSQN", Cut(Official(F("tpImunidade"), Immunity), 40), 1, 1), new DanfseCell("Suspensão da Exigibilidade do ISSQN", Cut(Official(F("tpSusp"), Suspension), 40), 2, 1), new DanfseCell("Número Processo Suspensão", Text(F("nProcesso")), 3, 1) });
         }
-        var reduction = Number(F("vCalcDR")) is { } r ? r : 0M;
-        reduction += Number(F("vCalcReeRepRes")) is { } r2 ? r2 : 0M;
+        var reduction = Number(F("vCalcDR")) ?? 0M;
+        reduction += Number(F("vCalcReeRepRes")) ?? 0M;
         var deductions = F("vDR").Length > 0 ? Money(F("vDR")) : F("vCalcDR").Length > 0 || reduction != 0 ? Money(reduction) : Dash;
         var benefitBase = F("vCalcBM").Length > 0 ? Money(F("vCalcBM")) : F("vRedBCBM").Length > 0 ? Money(F("vRedBCBM")) : Dash;
         if (deductions != Dash || F("nBM").Length > 0 || F("tpBM").Length > 0 || F("vDescIncond").Length > 0)

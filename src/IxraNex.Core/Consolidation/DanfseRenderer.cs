@@ -229,18 +229,18 @@ public sealed class DanfseRenderer : IDanfseRenderer
 
         private double DrawService(DanfseContent c, double top)
         {
-            double y = DrawSection(c.Service, top), textRight = 579.3 - 9.5;
-            foreach (string line in Wrap(c.ServiceCodeDescription, textRight, 2))
+            double y = DrawSection(c.Service, top), textWidth = 579.3 - 9.5;
+            foreach (string line in Wrap(c.ServiceCodeDescription, textWidth, 2))
             {
-                Text(line, Left + 3.4, y - .15, Value, extra: 0, ascent: .922);
+                Text(line, Left + TextInset, y - .15, Value, extra: 0, ascent: .922);
                 y += LineHeight;
             }
             y += 4.3;
-            Text("Descrição do Serviço", Left + 3.4, y, Label, extra: 0, ascent: .905);
+            Text("Descrição do Serviço", Left + TextInset, y, Label, extra: 0, ascent: .905);
             y += 6.7;
-            foreach (string line in Wrap(c.ServiceDescription, textRight, 40))
+            foreach (string line in Wrap(c.ServiceDescription, textWidth, 40))
             {
-                Text(line, Left + 3.4, y, Value, extra: 0, ascent: .922);
+                Text(line, Left + TextInset, y, Value, extra: 0, ascent: .922);
                 y += LineHeight;
             }
             return y + 4.5;

@@ -78,7 +78,7 @@ public static partial class NotePaths
     /// <summary>Recompute the exact name an XML would have if it were saved now.</summary>
     public static string FilenamePrefix(Nfse.ParsedNfse note, Nfse.DocumentDirection direction)
     {
-        var counterpart = direction == default(Nfse.DocumentDirection)
+        var counterpart = direction == Nfse.DocumentDirection.Issued
             ? SafeFilenamePart(note.Taker.Name, "Tomador sem nome")
             : SafeFilenamePart(note.Provider.Name, "Prestador sem nome");
         var number = SafeFilenamePart(note.Fields.GetValueOrDefault("nNFSe", ""), "sem número");

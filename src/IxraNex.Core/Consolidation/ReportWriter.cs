@@ -682,10 +682,10 @@ public static class ReportWriter
         var serviceTotal = Sum(rows, r => r.Dec("vServ"));
         var netTotal = Sum(rows, r => r.Dec("vLiq"));
         var issTotal = Sum(rows, r => r.Dec("vISSQN"));
-        var retinformada = Sum(rows, r => r.Dec("vTotalRet"));
+        var retInformada = Sum(rows, r => r.Dec("vTotalRet"));
         var retCalculada = rows.Sum(r => r.CalculatedRetention);
-        var ibsTotemized = Sum(rows, r => r.Dec("vIBSTot"));
-        var cbsTotemized = Sum(rows, r => r.Dec("vCBS"));
+        var ibsTotal = Sum(rows, r => r.Dec("vIBSTot"));
+        var cbsTotal = Sum(rows, r => r.Dec("vCBS"));
 
         (string Label, XLCellValue Value, string Format, string Hint)[] cards =
         [
@@ -694,7 +694,7 @@ public static class ReportWriter
             ("VALOR LÍQUIDO", (double)netTotal, MoneyFormat, "R$"),
             ("ISS APURADO", (double)issTotal, MoneyFormat, "R$"),
             ("RETENÇÕES CALCULADAS", (double)retCalculada, MoneyFormat, "R$, pelos componentes"),
-            ("IBS + CBS", (double)(ibsTotemized + cbsTotemized), MoneyFormat, "R$, Reforma Tributária"),
+            ("IBS + CBS", (double)(ibsTotal + cbsTotal), MoneyFormat, "R$, Reforma Tributária"),
         ];
         for (int c = 0; c < cards.Length; c++)
         {
@@ -726,9 +726,9 @@ public static class ReportWriter
             ("Descontos", (double)Sum(rows, r => (r.Dec("vDescIncond") ?? 0m) + (r.Dec("vDescCond") ?? 0m)), MoneyFormat, false),
             ("Valor líquido", (double)netTotal, MoneyFormat, true),
             ("ISS apurado", (double)issTotal, MoneyFormat, false),
-            ("Retenções informadas no XML", (double)retinformada, MoneyFormat, false),
+            ("Retenções informadas no XML", (double)retInformada, MoneyFormat, false),
             ("Retenções calculadas (componentes)", (double)retCalculada, MoneyFormat, false),
-            ("Diferença (calculadas − informadas)", (double)(retCalculada - retinformada), MoneyFormat, false),
+            ("Diferença (calculadas − informadas)", (double)(retCalculada - retInformada), MoneyFormat, false),
         ];
         (string Name, XLCellValue Value, string Format, bool Emphasis)[] right =
         [
@@ -736,9 +736,9 @@ public static class ReportWriter
             ("Notas sem IBS/CBS", rows.Count(r => !r.HasReform), "0", false),
             ("IBS UF", (double)Sum(rows, r => r.Dec("vIBSUF")), MoneyFormat, false),
             ("IBS municipal", (double)Sum(rows, r => r.Dec("vIBSMun")), MoneyFormat, false),
-            ("IBS total", (double)ibsTotemized, MoneyFormat, false),
-            ("CBS", (double)cbsTotemized, MoneyFormat, false),
-            ("Total IBS + CBS", (double)(ibsTotemized + cbsTotemized), MoneyFormat, true),
+            ("IBS total", (double)ibsTotal, MoneyFormat, false),
+            ("CBS", (double)cbsTotal, MoneyFormat, false),
+            ("Total IBS + CBS", (double)(ibsTotal + cbsTotal), MoneyFormat, true),
         ];
         for (int i = 0; i < left.Length; i++)
         {
@@ -759,9 +759,9 @@ public static class ReportWriter
             ("Retenção informada no XML diferente da calculada pelos componentes",
                 rows.Count(r => r.RetentionCheck == "Divergente")),
             ("XML sem o total de retenções (vTotalRet) apesar de haver retenção",
-                rows.Count(r => r.RetentionCheck == "XML sem total")),
+                rows.Count(r => r.RetentionCheck == NoRetentionTotal)),
             ("Valor líquido sem o desconto das retenções",
-                rows.Count(r => r.NetCheck == "Líquido sem desconto das retenções")),
+                rows.Count(r => r.NetCheck == NetWithoutRetentions)),
             ("Valor líquido divergente por outro motivo",
                 rows.Count(r => r.NetCheck == "Divergente")),
         ];
@@ -899,7 +899,7 @@ public static class ReportWriter
             header.Style.Alignment.WrapText = true;
             header.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             header.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
-            sheet.Column(c + 1).Width = c == 0 ? 18 : 18;
+            sheet.Column(c + 1).Width = 18;
         }
         sheet.Row(1).Height = 32;
         sheet.SheetView.FreezeRows(1);
@@ -974,11 +974,11 @@ public static class ReportWriter
             || r.NetCheck is not ("OK" or "")))
         {
             var reasons = new List<string>();
-            if (r.RetentionCheck == "XML sem total")
+            if (r.RetentionCheck == NoRetentionTotal)
                 reasons.Add("o XML não informa o total de retenções (vTotalRet), embora haja retenção nos componentes");
             else if (r.RetentionCheck != "OK")
                 reasons.Add("Retenção informada no XML difere da soma dos componentes retidos");
-            if (r.NetCheck == "Líquido sem desconto das retenções")
+            if (r.NetCheck == NetWithoutRetentions)
                 reasons.Add("o valor líquido não abate as retenções");
             else if (r.NetCheck == "Divergente")
                 reasons.Add("valor líquido não bate com serviço − desconto − retenções");

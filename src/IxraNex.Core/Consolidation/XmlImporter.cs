@@ -70,7 +70,7 @@ public sealed class XmlImporter
         var kept = new Dictionary<string, (string File, ParsedNfse Note)>(StringComparer.Ordinal);   // chaves de acesso das notas consideradas válidas ate este ponto
         var cancelledKeys = new HashSet<string>(StringComparer.Ordinal);
         // Os caminhos já vistos: o mesmo arquivo escolhido duas vezes é lido uma vez só.
-        var folder = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var uniquePaths = new List<string>(paths.Count);
 
         foreach (var raw in paths)
@@ -79,7 +79,7 @@ public sealed class XmlImporter
             try { full = Path.GetFullPath(raw); }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
             { continue; }                         // um caminho inválido não entra no lote, nem conta
-            if (folder.Add(full)) uniquePaths.Add(full);   // uma vez só
+            if (seenPaths.Add(full)) uniquePaths.Add(full);   // uma vez só
         }
 
         result.FilesRead = uniquePaths.Count;   // os arquivos que o lote de fato leu — fora os repetidos

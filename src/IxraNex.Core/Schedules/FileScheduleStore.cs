@@ -14,7 +14,6 @@ public sealed class FileScheduleStore : IScheduleStore
     public FileScheduleStore(string dataFolder)
     {
         _dataFolder = dataFolder;
-        _lock = new object();
     }
 
     private string _dataFolder;

@@ -38,7 +38,7 @@ public sealed class ScheduleService
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     /// <summary>slot-in-progress: why it keeps being retried, and until when.</summary>
-    private readonly Dictionary<string, (bool Lost, string? Cause, DateTimeOffset RetryAt)> _waiting = new();
+    private readonly Dictionary<string, (bool Busy, string? Cause, DateTimeOffset RetryAt)> _waiting = new();
 
     public ScheduleService(
         IScheduleApi api,
@@ -267,7 +267,7 @@ public sealed class ScheduleService
         if (late > CatchUpWindow)
         {
             var (status, code) = wait.Cause == null
-                ? (wait.Lost ? "pulada" : "perdida", wait.Lost ? "computador_ocupado" : null)
+                ? (wait.Busy ? "pulada" : "perdida", wait.Busy ? "computador_ocupado" : null)
                 : ("falhou", wait.Cause);
             Finish(snapshot, schedule, slot, status, code, null);
             _waiting.Remove(schedule.Id);
@@ -323,7 +323,7 @@ public sealed class ScheduleService
         {
             // Nothing was received: try again in a while, reporting the
             // outage if this slot gives up first.
-            _waiting[schedule.Id] = (wait.Lost, "servidor_inacessivel", now + RetryInterval);
+            _waiting[schedule.Id] = (wait.Busy, "servidor_inacessivel", now + RetryInterval);
             return;
         }
         catch (Exception)

@@ -173,8 +173,8 @@ public sealed class AdnSync
 
             if (attempt == _policy.AttemptsPerBatch)
                 break;
-            var base_ = _policy.Delays[Math.Min(attempt - 1, _policy.Delays.Count - 1)];
-            var jittered = base_ * (0.85 + _random.NextDouble() * 0.30);
+            var baseDelay = _policy.Delays[Math.Min(attempt - 1, _policy.Delays.Count - 1)];
+            var jittered = baseDelay * (0.85 + _random.NextDouble() * 0.30);
             await _delay(TimeSpan.FromSeconds(jittered), cancellation);
         }
         throw new AdnTemporaryException(
@@ -200,7 +200,7 @@ public static class ArchiveSummary
         AdnArchive archive, string cnpj, CancellationToken cancellation = default)
     {
         var total = 0; var issued = 0; var received = 0;
-        string? issuerName = null, serverName = null;
+        string? issuerName = null, takerName = null;
         foreach (var note in archive.AllNotes(cnpj))
         {
             cancellation.ThrowIfCancellationRequested();
@@ -217,13 +217,13 @@ public static class ArchiveSummary
                     break;
                 case DocumentDirection.Received:
                     received++;
-                    serverName = Clean(parsed.Taker.Name) ?? serverName;
+                    takerName = Clean(parsed.Taker.Name) ?? takerName;
                     break;
             }
         }
         return new ArchiveSummaryResult(
             new ArchiveStats(total, issued, received, archive.GetLastNsu(cnpj)),
-            issuerName ?? serverName);
+            issuerName ?? takerName);
     }
 
     private static string? Clean(string? name)
