@@ -1383,7 +1383,7 @@ internal sealed class MainWindow : Form, IBridgeHost
         _closing.Cancel();
     }
 
-    // IBridgeHost — segunda abertura do aplicativo
+    // Segunda abertura do aplicativo
     public void ShowFromAnotherInstance()
     {
         if (IsDisposed) { return; }

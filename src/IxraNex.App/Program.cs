@@ -280,11 +280,11 @@ internal sealed class ScheduleHost : IDisposable
         public async Task<ScheduleRunResult> RunAsync(ScheduleDef schedule, DateTimeOffset when, CancellationToken cancellation)
         {
             var server = Current;
-            var slot = CurrentCoordinator;
+            var runCoordinator = CurrentCoordinator;
             if (!owner.IsDisposed) owner.BeginInvoke(started);
             try
             {
-                var runner = new ScheduleRunner(server, slot, folder, progress);
+                var runner = new ScheduleRunner(server, runCoordinator, folder, progress);
                 return await runner.RunAsync(schedule, when, cancellation);
             }
             finally

@@ -157,7 +157,7 @@ internal sealed class VisitorPanel : Panel
         private readonly ICertificateSource _source;
         private readonly ListView _list;
         private readonly Label _empty;
-        private int _loading;
+        private int _attempts;
 
         public CertificateList(ICertificateSource source)
         {
@@ -201,7 +201,7 @@ internal sealed class VisitorPanel : Panel
         /// <summary>Relê a lista fora da thread da janela: a sondagem das chaves pode demorar.</summary>
         public async void Reload()
         {
-            var attempt = ++_loading;
+            var attempt = ++_attempts;
             List<ListViewItem> rows;
             string? problem = null;
             try
@@ -222,7 +222,7 @@ internal sealed class VisitorPanel : Panel
                 problem = "Não foi possível ler os certificados do Windows agora.";
             }
             // Só a leitura mais recente vale; a janela pode ter fechado no meio.
-            if (attempt != _loading || IsDisposed) { return; }
+            if (attempt != _attempts || IsDisposed) { return; }
             _list.BeginUpdate();
             _list.Items.Clear();
             _list.Items.AddRange(rows.ToArray());

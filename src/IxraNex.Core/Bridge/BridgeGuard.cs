@@ -7,7 +7,7 @@ namespace IxraNex.Core.Bridge;
 /// Application side of the single dashboard bridge: every message from the loaded page is
 /// origin-checked, size-capped, shape-checked and allow-listed here before it can touch the host.
 /// Nothing a page posts reaches <see cref="IBridgeHost"/> except through a known action with
-/// fully validated arguments (doc/interface.md ?Security Expectations).
+/// fully validated arguments.
 /// </summary>
 public sealed partial class BridgeGuard
 {
@@ -29,7 +29,7 @@ public sealed partial class BridgeGuard
     private bool _confirming;
 
     /// <summary>
-    /// Demonstration mode (DESKTOP-AGENT.md ?Prepared Demonstration Mode). Only the actions in
+    /// Demonstration mode. Only the actions in
     /// <see cref="DemoActions"/> pass; every other action is rejected inside the app rather than
     /// merely hidden.
     /// </summary>
@@ -224,7 +224,7 @@ public sealed partial class BridgeGuard
             return BridgeResult.Fail("argumentos_invalidos");
         }
 
-        // The desktop id list is the only pullable permission (PR004): an id the server did not
+        // The desktop id list is the only pullable permission: an id the server did not
         // issue is refused before anything starts.
         if (ids.Any(id => !_host.PullableCompanyIds.Contains(id)))
         {

@@ -3,12 +3,12 @@ namespace IxraNex.Core.Bridge;
 /// <summary>
 /// The operations the page may ask the host to stage. This is the whole surface the dashboard can
 /// reach through the bridge: there is no generic "run command" on it and validated arguments only
-/// reach these members (doc/interface.md ?Bridge Security).
+/// reach these members.
 /// </summary>
 public interface IBridgeHost
 {
     /// <summary>
-    /// The desktop's own authorization record of downloadable company ids (PR004): the authority
+    /// The desktop's own authorization record of downloadable company ids: the authority
     /// "pode baixar" is checked against, never a page-side tick.
     /// </summary>
     IReadOnlySet<string> PullableCompanyIds { get; }
@@ -33,7 +33,7 @@ public interface IBridgeHost
 
     void ImportXml();
 
-    /// <summary>Re-read the grant (acesso.md ?Spring and Renewal).</summary>
+    /// <summary>Re-read the grant.</summary>
     void RenewAccess();
 
     /// <summary>Persist and apply the theme.</summary>

@@ -8,8 +8,7 @@ using System.Linq;
 /// Onde o app guarda seus arquivos. Mora no Core, e não no Desktop, porque
 /// as duas decisões aqui - mudar de pasta e recusar pasta ruim - viraram
 /// regra de negócio: estavam no caminho de produção só por serem painel, e
-/// os testes tinham de simular a lógica que diziam cobrir (CODE_REVIEW,
-/// achado 12).
+/// os testes tinham de simular a lógica que diziam cobrir.
 /// </summary>
 public static class AppFolders
 {

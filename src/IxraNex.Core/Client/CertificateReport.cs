@@ -13,10 +13,10 @@ public sealed record CertificateReport(
     [property: JsonPropertyName("status")] string Status);
 
 /// <summary>
-/// The stockpile's certificates and what the server boundary does with
+/// The inventory's certificates and what the server boundary does with
 /// each one. This is the last bit of client-side pre-flight: the boundary
 /// would reject an unusable key on its own, but saying so before a
-/// citizen confirms saves a round trip, and confirming a key that would
+/// user confirms saves a round trip, and confirming a key that would
 /// never sign anything is worse. The boundary repeats the rule
 /// independently; nothing here is an authority an attacker can skip.
 /// </summary>

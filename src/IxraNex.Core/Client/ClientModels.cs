@@ -4,7 +4,7 @@ using IxraNex.Core.Sync;
 namespace IxraNex.Core.Client;
 
 /// <summary>
-/// Estatisticas do arquivo de uma empresa (sessao 0.8.6). Entra no
+/// Estatisticas do arquivo de uma empresa. Entra no
 /// <see cref="CompanyResult.Stats"/> depois de cada sync <c>ok</c> — e o que a UI
 /// (Gestao > Fiscal) le. <see cref="From"/> vem do mesmo indice que alimenta a NFS-e
 /// (<see cref="IArchiveIndex.ComputeArchiveStats"/>), assim as duas views falam o mesmo.
@@ -31,9 +31,9 @@ public sealed record CompanyStats(
 /// infraestrutura, retentavel).
 /// </summary>
 /// <param name="Stats">
-/// Estatisticas do arquivo apos o sync (sessao 0.8.6). So vem preenchido quando o
+/// Estatisticas do arquivo apos o sync. So vem preenchido quando o
 /// resultado e <c>ok</c> — nos outros status o indice provavelmente nem chegou a ser
-/// aberto. A UI mostra isso como "por enquanto", sem falso zero (regra 5).
+/// aberto. A UI mostra isso como "por enquanto", sem falso zero.
 /// </param>
 public sealed record CompanyResult(
     [property: JsonPropertyName("status")] string Status,
@@ -53,20 +53,20 @@ public sealed record CompanyResult(
     [property: JsonPropertyName("note_name"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? NoteName = null,
     [property: JsonPropertyName("stats"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] CompanyStats? Stats = null);
 
-/// <summary>Solicitacao de verificacao de proximidade de empresas.</summary>
+/// <summary>Solicitacao de verificacao de procuracao de empresas.</summary>
 /// <param name="CompanyId">Empresa a ser verificada.</param>
 /// <param name="Cnpj">CNPJ da empresa a ser verificada (sem mascara).</param>
-/// <param name="Proxies">CNPJs das empresas vizinhas (sem mascara).</param>
+/// <param name="Proxies">CNPJs dos procuradores (sem mascara).</param>
 public sealed record ProxyCheck(
     long CompanyId,
     string Cnpj,
     IReadOnlyList<string> Proxies);
 
-/// <summary>Resultado da verificacao de proximidade — vai no relatorio (verdade 17).</summary>
+/// <summary>Resultado da verificacao de procuracao — vai no relatorio.</summary>
 /// <param name="CompanyId">Id da empresa verificada.</param>
-/// <param name="ProxyCnpj">CNPJ da empresa vizinha mais proxima.</param>
-/// <param name="Status">invalid_request | access_denied | no_data | ok | error.</param>
-/// <param name="NoteName">Nome do arquivo assinado gravado no arquivo central.</param>
+/// <param name="ProxyCnpj">CNPJ do procurador testado.</param>
+/// <param name="Status">ok | sem_procuracao.</param>
+/// <param name="NoteName">Nome da empresa lido das notas do acervo.</param>
 public sealed record ProxyCheckResult(
     [property: JsonPropertyName("company_id")] long CompanyId,
     [property: JsonPropertyName("proxy_cnpj")] string ProxyCnpj,

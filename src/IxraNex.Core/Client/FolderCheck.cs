@@ -9,7 +9,7 @@ namespace IxraNex.Core.Client;
 /// inexistente, somente-leitura (CD, pendrive, arquivo em rede) ou um
 /// caminho relativo do PC de quem emitiu. O resultado era ZIP pronto,
 /// botão habilitado, "Pasta de destino" aberta, e UnauthorizedAccessException
-/// nua na tela na hora de salvar (CODE_REVIEW, achado 12).
+/// nua na tela na hora de salvar.
 /// </summary>
 public static class FolderCheck
 {

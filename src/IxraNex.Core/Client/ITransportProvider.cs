@@ -1,8 +1,7 @@
 namespace IxraNex.Core.Client;
 
 /// <summary>
-/// Opens mutual TLS sessions with the upstream transport from the local certificate store
-/// (DESKTOP-AGENT.md ?Local Transport).
+/// Opens mutual TLS sessions with the upstream transport from the local certificate store.
 /// </summary>
 public interface ITransportProvider
 {

@@ -8,8 +8,7 @@ namespace IxraNex.Core.Client;
 /// <param name="OutputFolder">Null means no explicit folder: the Downloads folder is used.</param>
 /// <param name="Theme">
 /// `"light"` ou `"dark"`; null deixa o app seguir o tema do sistema, que é
-/// o padrão da casca (Mica acompanha o Windows). O desenho por papel de
-/// tema (<c>DarkTheme.xaml</c>) monta o par que as cartas pedem em runtime.
+/// o padrão.
 /// </param>
 /// <param name="WindowMaximized">
 /// true quando o app fechou maximizado: o tamanho guardado, então, é o da

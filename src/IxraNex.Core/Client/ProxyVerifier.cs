@@ -151,13 +151,13 @@ public sealed class ProxyVerifier
         {
             lock (archiveLock)
             {
-                var zip = archive();
+                var opened = archive();
                 if (reply.Items.Count > 0)
                 {
                     var documents = AdnSync.DecodeBatch(0, reply, maxBatchItems);
-                    zip.StoreBatch(company, documents, documents.Max(d => d.Nsu));
+                    opened.StoreBatch(company, documents, documents.Max(d => d.Nsu));
                 }
-                note = ArchiveSummary.Read(zip, company, cancellation).NoteName;
+                note = ArchiveSummary.Read(opened, company, cancellation).NoteName;
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { }

@@ -205,8 +205,8 @@ public sealed class ServerApi : IServerApi, IScheduleApi, IProxyCheckApi
             return list.EnumerateArray().Select(element => new ProxyCheck(
                 element.GetProperty("company_id").GetInt64(),
                 element.GetProperty("cnpj").GetString() ?? throw new InvalidOperationException(),
-                element.TryGetProperty("proxies", out var urls) && urls.ValueKind == JsonValueKind.Array
-                    ? Texts(urls) : []))
+                element.TryGetProperty("proxies", out var proxies) && proxies.ValueKind == JsonValueKind.Array
+                    ? Texts(proxies) : []))
                 .ToList();
         });
     }

@@ -36,7 +36,7 @@ public sealed class SessionVault
         var protectedBytes = ProtectedData.Protect(bytes, Entropy, DataProtectionScope.CurrentUser);
         // grava num temporário e troca: gravar direto no mesmo arquivo, se
         // o processo morrer no meio, deixa um arquivo que o próprio app
-        // descarta como corrompido na próxima execução (§7.10, P6)
+        // descarta como corrompido na próxima execução
         var temporary = FilePath + ".tmp";
         File.WriteAllBytes(temporary, protectedBytes);
         File.Move(temporary, FilePath, overwrite: true);

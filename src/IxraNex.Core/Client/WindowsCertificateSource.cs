@@ -5,7 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace IxraNex.Core.Client;
 
 /// <summary>
-/// The real stockpile: every ICP-Brasil collection the machine carries,
+/// The real inventory: every ICP-Brasil collection the machine carries,
 /// widened past the CurrentUser/My store this app reads for its own proof
 /// of possession.
 /// </summary>

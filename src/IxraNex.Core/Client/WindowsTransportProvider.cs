@@ -102,7 +102,7 @@ public sealed class WindowsTransportProvider : ITransportProvider, IDisposable
                 },
             };
             handler.PooledConnectionLifetime = ReuseFor;
-            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(120), MaxResponseContentBufferSize = 64L << 20 };
+            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(120), MaxResponseContentBufferSize = AdnHttpTransport.MaxResponseBytes };
             var disposables = new Disposables(client, handler, cert);
             shared = new Shared(client, disposables, DateTimeOffset.UtcNow);
             return new TransportLease(

@@ -81,7 +81,7 @@ public sealed class LoginClient(
         using (var receiver = new LoopbackReceiver())
         {
             // a página de login do servidor; o retorno é o mesmo receptor
-            var panel = new Uri(
+            var loginPage = new Uri(
                 $"{_server}/auth/start?challenge={Uri.EscapeDataString(challenge)}&port={receiver.Port}&state={Uri.EscapeDataString(state)}" +
                 (signUp ? "&tela=cadastro" : ""));
 
@@ -91,7 +91,7 @@ public sealed class LoginClient(
 
             try
             {
-                await _openBrowser(panel);
+                await _openBrowser(loginPage);
                 code = await waiting;
             }
             catch
@@ -118,8 +118,8 @@ public sealed class LoginClient(
 
         if (!response.IsSuccessStatusCode)
         {
-            var body = await ReadDetailAsync(response, cancellation);
-            throw new LoginException(body ?? $"http_{(int)response.StatusCode}");
+            var detail = await ReadDetailAsync(response, cancellation);
+            throw new LoginException(detail ?? $"http_{(int)response.StatusCode}");
         }
 
         using var document = JsonDocument.Parse(

@@ -87,11 +87,11 @@ public sealed partial class LoopbackReceiver : IDisposable
 
             while (length < buffer.Length)
             {
-                var read8 = await stream.ReadAsync(buffer.AsMemory(length), read.Token);
+                var received = await stream.ReadAsync(buffer.AsMemory(length), read.Token);
 
-                if (read8 == 0) break;
+                if (received == 0) break;
 
-                length += read8;
+                length += received;
 
                 if (Encoding.ASCII.GetString(buffer, 0, length).Contains("\r\n\r\n", StringComparison.Ordinal))
                 {
