@@ -7,7 +7,7 @@ namespace IxraNex.Core.Client;
 /// Estatisticas do arquivo de uma empresa. Entra no
 /// <see cref="CompanyResult.Stats"/> depois de cada sync <c>ok</c> — e o que a UI
 /// (Gestao > Fiscal) le. <see cref="From"/> vem do mesmo indice que alimenta a NFS-e
-/// (<see cref="IArchiveIndex.ComputeArchiveStats"/>), assim as duas views falam o mesmo.
+/// (<see cref="ArchiveSummary.Read"/>), assim as duas views falam o mesmo.
 /// </summary>
 /// <param name="DocsTotal">Todos os xmls do arquivo (emitidas + recebidas).</param>
 /// <param name="DocsIssued">Emitidas pelo escritorio.</param>
