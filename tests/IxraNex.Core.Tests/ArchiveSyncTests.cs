@@ -1,5 +1,6 @@
 using IxraNex.Core.Nfse;
 using IxraNex.Core.Sync;
+using Microsoft.Data.Sqlite;
 using static IxraNex.Core.Tests.TestNotes;
 
 namespace IxraNex.Core.Tests;
@@ -72,6 +73,22 @@ public sealed class ArchiveSyncTests : IDisposable
         Assert.Equal(0, archive.GetLastNsu(Firm));
         archive.StoreBatch(Firm, [NoteDoc(1, 1)], 1);
         Assert.Equal(1, archive.GetLastNsu(Firm));
+    }
+
+    [Fact]
+    public void SoundArchiveLockedByAnotherProgramIsNotSetAside()
+    {
+        using (AdnArchive.OpenOrRecover(ArchivePath, out _)) { }
+        using var other = new SqliteConnection($"Data Source={ArchivePath};Pooling=False");
+        other.Open();
+        using (var hold = other.CreateCommand())
+        {
+            hold.CommandText = "PRAGMA locking_mode = EXCLUSIVE; BEGIN EXCLUSIVE;";
+            hold.ExecuteNonQuery();
+        }
+
+        Assert.Throws<SqliteException>(() => AdnArchive.OpenOrRecover(ArchivePath, out _));
+        Assert.Empty(Directory.GetFiles(_root, "*.corrompido-*"));
     }
 
     [Fact]

@@ -61,14 +61,18 @@ public sealed class MigrationTests : IDisposable
         Old("Alfa Serviços - 11222333000181", "2024", "05 - Maio");
         Old("2024", "06 - Junho", "Alfa Serviços");
         Directory.CreateDirectory(Path.Combine(_root, "Alfa Serviços - 11222333000181", "2024", "06 - Junho")); // casca vazia
+        var julyByName = Old("2024", "07 - Julho", "Alfa Serviços");
+        var julyByCnpj = Old("2024", "07 - Julho", "11222333000181"); // a mesma empresa e mês, pelas duas versões antigas
 
         var plan = FolderMigration.Plan(_root,
             [Alfa, Beta, new("33444555000100", "Homônima"), new("44555666000100", "Homônima")]);
 
+        var july = Assert.Single(plan.Moves, m => m.Destination.EndsWith("07 - Julho"));
         Assert.Equal(
-            new[] { (unknown, "empresa_nao_identificada"), (twins, "empresa_nao_identificada"), (occupied, "destino_existe") }.Order(),
+            new[] { (unknown, "empresa_nao_identificada"), (twins, "empresa_nao_identificada"), (occupied, "destino_existe"),
+                (july.Source == julyByName ? julyByCnpj : julyByName, "destino_existe") }.Order(),
             plan.Conflicts.Select(c => (c.Source, c.Reason)).Order());
-        var move = Assert.Single(plan.Moves);
-        Assert.Equal(Path.Combine(_root, "Alfa Serviços - 11222333000181", "2024", "06 - Junho"), move.Destination);
+        Assert.Equal(Path.Combine(_root, "Alfa Serviços - 11222333000181", "2024", "06 - Junho"),
+            Assert.Single(plan.Moves, m => m.Destination.EndsWith("06 - Junho")).Destination);
     }
 }

@@ -17,7 +17,8 @@ public sealed class PullJobsTests : IAsyncLifetime
 {
     private static readonly string Seed = Path.Combine(AppContext.BaseDirectory, "seed.json");
     private static readonly CancellationToken None = CancellationToken.None;
-    private readonly HttpClient _http = new();
+    private readonly Network _network = new();
+    private readonly HttpClient _http;
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly string _temp = Directory.CreateTempSubdirectory("ixranex-pull-").FullName;
     private readonly List<IDisposable> _installed = [];
@@ -25,6 +26,24 @@ public sealed class PullJobsTests : IAsyncLifetime
     private AdnStandIn _adn = null!;
     private ServerApi _api = null!;
     private readonly WindowsCertificateSource _certificates = new();
+
+    public PullJobsTests() => _http = new HttpClient(_network);
+
+    /// <summary>A rede até o portal, que o teste derruba uma vez no aviso de início de uma empresa.</summary>
+    private sealed class Network() : DelegatingHandler(new HttpClientHandler())
+    {
+        public bool DropNextStart;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
+        {
+            if (DropNextStart && request.RequestUri!.AbsolutePath.EndsWith("/start", StringComparison.Ordinal))
+            {
+                DropNextStart = false;
+                throw new HttpRequestException("conexão perdida");
+            }
+            return base.SendAsync(request, cancellation);
+        }
+    }
 
     private string Archive => Path.Combine(_temp, "dados", "acervo.sqlite");
     private string Output => Path.Combine(_temp, "notas");
@@ -155,6 +174,46 @@ public sealed class PullJobsTests : IAsyncLifetime
         Assert.Empty(server.MonthResults);
         Assert.Equal("cancelled", Status(server.CompanyResults[101]));
         Assert.False(Directory.Exists(Output) && Directory.EnumerateFiles(Output, "*.xml", SearchOption.AllDirectories).Any());
+    }
+
+    [Fact]
+    public async Task LostStartAnnouncementNeitherSkipsTheCompanyNorLeavesTheRunOpen()
+    {
+        var padaria = _portal.State.Companies.Single(c => c.Id == 101);
+        await InstallAsync(padaria.Cnpj, padaria.Name);
+        _portal.MarkPlanPaid();
+
+        _network.DropNextStart = true;
+        var summary = await Coordinator().RunPeriodAsync(Output, [101], [(2025, 9)], None);
+
+        Assert.Equal(("completed", "completed"), (summary.Runs[0].Status, summary.Runs[0].Companies[0].Status));
+        Assert.False(_network.DropNextStart);
+        Assert.Equal("completed", Assert.Single(_portal.State.Runs).Status);
+    }
+
+    [Fact]
+    public async Task SessionEndedUnderTheHeartbeatFailsTheCompanyForThatReason()
+    {
+        var padaria = _portal.State.Companies.Single(c => c.Id == 101);
+        await InstallAsync(padaria.Cnpj, padaria.Name);
+        _portal.MarkPlanPaid();
+
+        // A sessão termina na pausa depois do primeiro lote do ADN, e só então o batimento sai.
+        var beat = new TaskCompletionSource();
+        var coordinator = Coordinator(async (wait, token) =>
+        {
+            if (wait == RunCoordinator.HeartbeatInterval) await beat.Task.WaitAsync(token);
+            else if (wait == TimeSpan.Zero && !beat.Task.IsCompleted)
+            {
+                await _api.LogoutAsync(None);
+                beat.SetResult();
+                await Task.Delay(Timeout.InfiniteTimeSpan, token);
+            }
+        });
+        var summary = await coordinator.RunPeriodAsync(Output, [101], [(2025, 9)], None);
+
+        Assert.Equal(("failed", "sessao_revogada"), (summary.Runs[0].Companies[0].Status, summary.Runs[0].Companies[0].ErrorCode));
+        Assert.NotEqual("cancelled", summary.Runs[0].Status);
     }
 
     [Fact]

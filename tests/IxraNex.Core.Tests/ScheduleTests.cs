@@ -43,6 +43,7 @@ public class ScheduleTests
     {
         public bool Down { get; set; }
         public List<(string Id, string Status, string Code, long? RunId)> Reports { get; } = [];
+        public List<DateTimeOffset> Times { get; } = [];
 
         public Task<ScheduleList> GetSchedulesAsync(CancellationToken cancellation) => Task.FromResult(list);
 
@@ -51,6 +52,7 @@ public class ScheduleTests
         {
             if (Down) throw new HttpRequestException("fora do ar");
             Reports.Add((scheduleId, status, code, runId));
+            Times.Add(at);
             return Task.CompletedTask;
         }
     }
@@ -74,11 +76,12 @@ public class ScheduleTests
         try
         {
             var now = new DateTimeOffset(2024, 6, 15, 8, 30, 0, Brasilia);
-            var api = new FakeApi(new ScheduleList(true, 0, 0,
+            var server = now.AddMinutes(-20); // o relógio deste computador está 20 min adiantado
+            var api = new FakeApi(new ScheduleList(true, server.ToUnixTimeSeconds(), 0,
             [
                 Plan("a"),                                                                           // devido às 08:00
                 Plan("b", updatedAt: new DateTimeOffset(2024, 6, 15, 8, 10, 0, Brasilia).ToUnixTimeSeconds()), // editado depois
-                Plan("c", time: "01:00"),                                                            // 7h30 de atraso: perdida
+                Plan("c", time: "01:00"),                                                            // 7h10 de atraso: perdida
             ]));
             var executor = new FakeExecutor();
             var first = new ScheduleService(api, executor, new FileScheduleStore(data), () => true, () => now);
@@ -96,6 +99,7 @@ public class ScheduleTests
             await second.TickAsync(CancellationToken.None);
             Assert.Equal(["a"], executor.Ran);
             Assert.Equal([("c", "perdida", null!, null), ("a", "ok", null!, 7)], api.Reports);
+            Assert.Equal(server, api.Times[1]); // o sucesso vai com a hora do servidor
             Assert.Empty(new FileScheduleStore(data).Load().Pending);
         }
         finally { Directory.Delete(data, true); }

@@ -249,7 +249,7 @@ public sealed class RunCoordinator
 
                 outcomes.Add(await ProcessCompanyAsync(
                     created.RunId, item, outputFolder, months, stop.Token,
-                    cancellation, progress, index, created.Items.Count));
+                    cancellation, progress, index, created.Items.Count, state));
             }
         }
         finally
@@ -259,7 +259,8 @@ public sealed class RunCoordinator
             catch (OperationCanceledException) { }
         }
 
-        var cancelled = stop.IsCancellationRequested;
+        // A stop the heartbeat decided is not the user's cancel.
+        var cancelled = stop.IsCancellationRequested && state.StopReason is null;
         string status;
         try
         {
@@ -328,9 +329,16 @@ public sealed class RunCoordinator
         CancellationToken caller,
         IProgress<RunProgress>? progress,
         int index,
-        int total)
+        int total,
+        HeartbeatState state)
     {
-        await _api.StartCompanyAsync(runId, item.CompanyId, caller);
+        try { await _api.StartCompanyAsync(runId, item.CompanyId, caller); }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException
+            or ServerException { IsAccessLost: false })
+        {
+            // A start announcement lost on the way does not stop the company:
+            // whether the run goes on is the heartbeat's call.
+        }
         progress?.Report(new RunProgress(
             "company", runId, item.Name, index, total, 0, months.Count));
         var consolidator = new Consolidator(outputFolder, _renderer);
@@ -410,6 +418,12 @@ public sealed class RunCoordinator
             }
         }
 
+        // Stopped by the heartbeat, the company failed for the heartbeat's reason.
+        if (cancelled && state.StopReason is { } reason)
+        {
+            cancelled = false;
+            firstError = reason;
+        }
         var status = completed == months.Count
             ? "completed"
             : cancelled ? "cancelled" : "failed";

@@ -20,7 +20,9 @@ public static partial class FolderMigration
             var company = matches[0];
             var destination = destinationUnder(NotePaths.CompanyFolder(root, company.Name, company.Cnpj));
             // An empty destination is the shell an interrupted run may have left; Run replaces it.
-            if (Directory.Exists(destination) && Directory.EnumerateFileSystemEntries(destination).Any())
+            // One already planned for another folder is taken as well.
+            if ((Directory.Exists(destination) && Directory.EnumerateFileSystemEntries(destination).Any())
+                || moves.Any(m => NotePaths.SamePath(m.Destination, destination)))
                 conflicts.Add(new MigrationConflict(source, "destino_existe"));
             else
                 moves.Add(new MigrationMove(source, destination, company.Name, what));

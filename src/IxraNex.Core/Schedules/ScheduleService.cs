@@ -359,7 +359,7 @@ public sealed class ScheduleService
             status,
             code,
             runId,
-            status == "ok" ? _clock().ToUnixTimeSeconds() : slot.ToUnixTimeSeconds()));
+            status == "ok" ? Now(snapshot).ToUnixTimeSeconds() : slot.ToUnixTimeSeconds()));
 
         _store.Save(snapshot);
     }
